@@ -91,7 +91,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
         var menu = new ContextMenuStrip();
         menu.Items.Add(Disabled(_email ?? "Not signed in"));
         menu.Items.Add(Disabled($"Status: {_connectionState} · Last heartbeat {HeartbeatLabel()}"));
-        menu.Items.Add(Disabled($"Device: {ShortId(_deviceId ?? "No device registered")}"));
+        menu.Items.Add(Disabled($"Device: {(_deviceId is null ? "No device registered" : ShortId(_deviceId))}"));
         menu.Items.Add(Disabled($"{_system.CpuModel} · {RamLabel(_system.RamBytes)} · {_system.Gpu}"));
         menu.Items.Add(Disabled($"Seller runtime: {RuntimeLabel()}"));
         menu.Items.Add(Disabled($"Version {VersionInfo.Current}"));

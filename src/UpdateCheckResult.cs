@@ -9,10 +9,10 @@ namespace CyroVio;
 /// </summary>
 internal sealed record UpdateCheckResult(
     UpdateStatus Status,
-    string? LatestVersion,
-    string? DownloadUrl,
-    string Channel,
-    bool Signed,
-    string? Sha256,
-    string? MinimumSupportedVersion,
-    string? RollbackVersion);
+    string? LatestVersion = null,
+    string? DownloadUrl = null,
+    string? ReleaseChannel = null,
+    bool Signed = false,
+    string? Sha256 = null,
+    string? MinimumSupportedVersion = null,
+    string? RollbackVersion = null);
