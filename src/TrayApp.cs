@@ -395,6 +395,17 @@ internal sealed class TrayApplicationContext : ApplicationContext
             // failures are ignored.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
         }
+        catch when (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            // Mono's shell execute gives up before it runs its URL handler, so run it here.
+            try
+            {
+                System.Diagnostics.Process.Start("xdg-open", $"\"{url}\"");
+            }
+            catch
+            {
+            }
+        }
         catch
         {
         }
