@@ -125,7 +125,15 @@ internal sealed class TrayApplicationContext : ApplicationContext
             // Assign the replacement before disposing so NotifyIcon never observes
             // a disposed menu.
             _tray.ContextMenuStrip = menu;
-            previous?.Dispose();
+            // An open menu is disposed once it closes: Mono keeps the keyboard on it until then.
+            if (previous is { Visible: true })
+            {
+                previous.Closed += (_, _) => previous.Dispose();
+            }
+            else
+            {
+                previous?.Dispose();
+            }
         }
     }
 
