@@ -9,15 +9,7 @@ public sealed class CommandLineTests(Stubs stubs)
     public void SelfTestPassesWithTheRuntimeAndReturns12WithoutIt()
     {
         Assert.Equal(0, WindowsSelfTest.Run());
-        Environment.SetEnvironmentVariable("CYBERIA_SELLER_RUNTIME_PATH", null);
-        try
-        {
-            Assert.Equal(12, WindowsSelfTest.Run());
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CYBERIA_SELLER_RUNTIME_PATH", stubs.RuntimePath);
-        }
+        Assert.Equal(12, stubs.WithoutRuntime(WindowsSelfTest.Run));
     }
 
     [Fact]

@@ -32,16 +32,8 @@ public sealed class SellerRuntimeControllerTests(Stubs stubs)
     [Fact]
     public void AFailedStartIsErrorAndRestartsRunOut()
     {
-        Environment.SetEnvironmentVariable("CYBERIA_SELLER_RUNTIME_PATH", null);
         var runtime = new SellerRuntimeController();
-        try
-        {
-            Assert.False(runtime.Start(stubs.BaseUrl, "device-token", 1));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("CYBERIA_SELLER_RUNTIME_PATH", stubs.RuntimePath);
-        }
+        Assert.False(stubs.WithoutRuntime(() => runtime.Start(stubs.BaseUrl, "device-token", 1)));
         Assert.Equal(SellerRuntimeState.Error, runtime.State);
         Assert.NotNull(runtime.LastError);
         Assert.Equal(new[] { true, true, true, false }, Enumerable.Range(0, 4).Select(_ => runtime.TryBeginAutoRestart()));

@@ -25,10 +25,7 @@ public sealed class Stubs : IDisposable
         }
         RuntimePath = Directory.GetFiles(Path.Combine(root, "stubs", "SellerRuntime", "bin"), "cyberia-seller-runtime", SearchOption.AllDirectories)[0];
         var server = Directory.GetFiles(Path.Combine(root, "stubs", "CyberiaServer", "bin"), "CyberiaServer.dll", SearchOption.AllDirectories)[0];
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        BaseUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        BaseUrl = $"http://127.0.0.1:{FreePort()}";
         _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{server}\" --urls {BaseUrl} --Logging:LogLevel:Default=Warning") { UseShellExecute = false })!;
         for (var tries = 0; !Listening(); tries++)
         {
@@ -47,6 +44,31 @@ public sealed class Stubs : IDisposable
     public string BaseUrl { get; }
 
     public string RuntimePath { get; }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// Runs with no runtime installed, as a machine without one is.
+    /// </summary>
+    public T WithoutRuntime<T>(Func<T> run)
+    {
+        Environment.SetEnvironmentVariable("CYBERIA_SELLER_RUNTIME_PATH", null);
+        try
+        {
+            return run();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CYBERIA_SELLER_RUNTIME_PATH", RuntimePath);
+        }
+    }
 
     private bool Listening()
     {

@@ -12,7 +12,7 @@ public sealed class UpdateCheckerTests
     [InlineData("""{"available":true}""", "Unavailable")]
     public async Task StatusFollowsTheServersRelease(string json, string expected)
     {
-        var port = FreePort();
+        var port = Stubs.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -29,16 +29,7 @@ public sealed class UpdateCheckerTests
     [Fact]
     public async Task AnUnreachableServerIsUnavailable()
     {
-        var result = await new UpdateChecker($"http://127.0.0.1:{FreePort()}").CheckAsync(CancellationToken.None);
+        var result = await new UpdateChecker($"http://127.0.0.1:{Stubs.FreePort()}").CheckAsync(CancellationToken.None);
         Assert.Equal(UpdateStatus.Unavailable, result.Status);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
