@@ -29,6 +29,7 @@ internal sealed class TrayApplicationContext : ApplicationContext
     private string? _pendingUpdateVersion;
     private bool _disposed;
     private int _heartbeatIntervalSeconds = 30;
+    private int _heartbeatLoop;
 
     public TrayApplicationContext()
     {
@@ -199,14 +200,15 @@ internal sealed class TrayApplicationContext : ApplicationContext
     }
 
     /// <summary>
-    /// Runs until shutdown or until the device token is cleared by SignOut; the delay uses the
-    /// current backoff interval, re-read each iteration.
+    /// Runs until shutdown, until the device token is cleared by SignOut, or until a later sign-in
+    /// starts a newer loop; the delay uses the current backoff interval, re-read each iteration.
     /// </summary>
     private async Task HeartbeatLoopAsync()
     {
+        var loop = Interlocked.Increment(ref _heartbeatLoop);
         while (!_shutdown.IsCancellationRequested)
         {
-            if (string.IsNullOrWhiteSpace(_deviceToken))
+            if (string.IsNullOrWhiteSpace(_deviceToken) || loop != Volatile.Read(ref _heartbeatLoop))
             {
                 break;
             }

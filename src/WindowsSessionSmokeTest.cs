@@ -105,6 +105,7 @@ internal static class WindowsSessionSmokeTest
                 System.Diagnostics.Process.GetProcessesByName("cyberia-seller-runtime");
             if (runtimeProcesses.Length != 1)
             {
+                runtime.Stop();
                 throw new InvalidOperationException(
                     $"Expected one runtime process, found {runtimeProcesses.Length}");
             }

@@ -38,6 +38,12 @@ public sealed class TrayApplicationContextTests(Stubs stubs)
         Assert.Equal("Device revoked", Field(tray, "_connectionState"));
         Assert.Equal(60, Field(tray, "_heartbeatIntervalSeconds"));
 
+        // A loop started by a later sign-in ends the earlier one when it next wakes.
+        tray.GetType().GetField("_heartbeatIntervalSeconds", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(tray, 1);
+        var earlier = (Task)Call(tray, "HeartbeatLoopAsync")!;
+        Call(tray, "HeartbeatLoopAsync");
+        await Until(() => earlier.IsCompleted);
+
         Call(tray, "SignOut");
         Assert.Null(SecretStore.Load().Get("access_token"));
         Assert.Equal(SellerRuntimeState.Stopped, runtime.State);
