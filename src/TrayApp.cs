@@ -1,6 +1,4 @@
-using System.Text.Json;
 using Microsoft.Win32;
-using Timer = System.Windows.Forms.Timer;
 
 namespace CyroVio;
 
