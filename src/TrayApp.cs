@@ -117,7 +117,6 @@ internal sealed class TrayApplicationContext : ApplicationContext
         menu.Items.Add(LaunchAtLoginItem());
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(Action("Quit Cyberia", Quit));
-        // Assign the replacement before disposing so the tray never holds a disposed menu.
         lock (_menuGate)
         {
             var previous = _tray.ContextMenuStrip;
