@@ -28,9 +28,9 @@ internal sealed class UpdateChecker
                 return new UpdateCheckResult(UpdateStatus.Unavailable);
             }
 
-            using var d = System.Text.Json.JsonDocument.Parse(
+            using var document = System.Text.Json.JsonDocument.Parse(
                 await response.Content.ReadAsStringAsync(ct));
-            var root = d.RootElement;
+            var root = document.RootElement;
             // GetString throws if latest_version is present but not a string, and the catch below
             // turns that into Unavailable.
             var latest = root.TryGetProperty("latest_version", out var version)
@@ -41,9 +41,9 @@ internal sealed class UpdateChecker
             var downloadUrl = root.TryGetProperty("download_url", out var download)
                 && download.ValueKind == System.Text.Json.JsonValueKind.String
                     ? download.GetString() : null;
-            var channel = root.TryGetProperty("channel", out var ch)
-                && ch.ValueKind == System.Text.Json.JsonValueKind.String
-                    ? ch.GetString() : null;
+            var channel = root.TryGetProperty("channel", out var channelValue)
+                && channelValue.ValueKind == System.Text.Json.JsonValueKind.String
+                    ? channelValue.GetString() : null;
             var signed = root.TryGetProperty("signed", out var signedValue)
                 && signedValue.ValueKind == System.Text.Json.JsonValueKind.True;
             var sha256 = root.TryGetProperty("sha256", out var hash)
