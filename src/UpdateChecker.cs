@@ -127,9 +127,7 @@ internal sealed class UpdateChecker
             var latestPart = index < latestParts.Length ? latestParts[index] : 0;
             if (currentPart != latestPart)
             {
-                // Ties never reach here, so the >= acts as >, returning 1 only when the current
-                // part is larger.
-                return currentPart >= latestPart ? 1 : -1;
+                return currentPart > latestPart ? 1 : -1;
             }
         }
         return 0;
